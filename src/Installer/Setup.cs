@@ -30,7 +30,8 @@ public partial class App : Application
         base.OnStartup(e);
 
         // Any one of these switches, in any letter case and at any position, selects the silent
-        // path; no window is shown and the app exits with code 0 once it returns.
+        // path; no window is shown and the app exits with code 0 once it returns, or 1 when the
+        // install failed.
         if (e.Args.Any(a => 
             string.Equals(a, "--silent", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(a, "/silent", StringComparison.OrdinalIgnoreCase) ||
@@ -43,8 +44,7 @@ public partial class App : Application
             string.Equals(a, "-q", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(a, "/q", StringComparison.OrdinalIgnoreCase)))
         {
-            RunSilentInstall(e.Args);
-            Shutdown(0);
+            Shutdown(RunSilentInstall(e.Args) ? 0 : 1);
         }
         else
         {
@@ -155,9 +155,10 @@ public partial class App : Application
     /// <summary>
     /// The folder comes from the first --dir, --target-dir or /dir switch that has a value after
     /// it, with surrounding quotes removed; a switch as the last argument is ignored, and with no
-    /// folder InstallerCommon.ResolveInstallDir decides.
+    /// folder InstallerCommon.ResolveInstallDir decides. Returns false, without launching the app,
+    /// when the install failed.
     /// </summary>
-    private static void RunSilentInstall(string[] args)
+    private static bool RunSilentInstall(string[] args)
     {
         string targetDir = string.Empty;
         bool noLaunch = args.Any(a =>
@@ -187,11 +188,12 @@ public partial class App : Application
         bool shortcut = !wasInstalled || File.Exists(InstallerCommon.DesktopShortcutPath);
         bool startup = !wasInstalled || InstallerCommon.IsStartupEnabled();
 
-        PerformInstallation(targetDir, shortcut, startup);
+        if (!PerformInstallation(targetDir, shortcut, startup))
+            return false;
 
         if (!noLaunch)
         {
-            // The launch depends only on whether QuickMute.exe exists after the install call.
+            // After a successful install, the launch depends only on whether QuickMute.exe exists.
             string exePath = Path.Combine(targetDir, "QuickMute.exe");
             if (File.Exists(exePath))
             {
@@ -205,6 +207,7 @@ public partial class App : Application
                 });
             }
         }
+        return true;
     }
 }
 
