@@ -220,7 +220,7 @@ public class ChromeWindow : Window
         // Near 1.0 the shared Identity transform is used, which also removes an earlier 1.2 scale
         // when the window returns to a smaller monitor.
         _scaleRoot.LayoutTransform = Math.Abs(scale - 1.0) < 0.01
-            ? System.Windows.Media.Transform.Identity
+            ? Transform.Identity
             : new ScaleTransform(scale, scale);
     }
 
